@@ -38,7 +38,7 @@ namespace KasirPrintAgent
             Process[] ps = Process.GetProcessesByName("KasirPrintAgent");
             foreach (Process p in ps)
             {
-                try { p.Kill(); } catch { }
+                try { if (p.Id != Process.GetCurrentProcess().Id) p.Kill(); } catch { }
             }
         }
 

@@ -7,7 +7,8 @@ using Xunit;
 
 namespace KasirPrintAgent.Tests
 {
-    // Runs the built exe under Mono with a HOME of its own. Needs a display (xvfb-run), xdotool, and stubs/ on PATH.
+    // Runs the built exe under Mono with a HOME of its own. Needs a display (xvfb-run -s -noreset: a server reset
+    // drops a program that is connecting), xdotool, and stubs/ on PATH.
     public class InstallerTests
     {
         static readonly string Exe = typeof(Config).Assembly.Location;
@@ -27,17 +28,17 @@ namespace KasirPrintAgent.Tests
             return Process.Start(psi);
         }
 
-        // Waits for the program's message box, then presses its button.
-        static bool CloseMessage()
+        // Presses the button of the program's message box until the program ends; true when the box was shown.
+        static bool CloseMessage(Process p)
         {
-            for (int i = 0; i < 100; i++)
+            bool shown = false;
+            for (int i = 0; i < 100 && !p.WaitForExit(200); i++)
             {
-                Process x = Process.Start(new ProcessStartInfo("xdotool", "search --name \"Kasir Print Agent\" windowfocus --sync key Return") { UseShellExecute = false });
+                Process x = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"Kasir Print Agent\" windowfocus --sync key Return") { UseShellExecute = false });
                 x.WaitForExit();
-                if (x.ExitCode == 0) return true;
-                Thread.Sleep(200);
+                shown |= x.ExitCode == 0;
             }
-            return false;
+            return shown && p.HasExited;
         }
 
         static int[] Agents(string home)
@@ -72,8 +73,7 @@ namespace KasirPrintAgent.Tests
         static void Install(string home)
         {
             Process p = Run(home, "--install");
-            Assert.True(CloseMessage());
-            Assert.True(p.WaitForExit(20000));
+            Assert.True(CloseMessage(p));
             Assert.Equal(0, p.ExitCode);
         }
 
@@ -104,8 +104,7 @@ namespace KasirPrintAgent.Tests
             {
                 Install(home);
                 Process p = Run(home, "--uninstall");
-                Assert.True(CloseMessage());
-                Assert.True(p.WaitForExit(20000));
+                Assert.True(CloseMessage(p));
                 Assert.Equal(0, p.ExitCode);
                 Assert.DoesNotContain("KasirPrintAgent", Registry(home, "software/microsoft/windows/currentversion/run"));
                 Assert.False(Directory.Exists(Path.Combine(home, ".mono/registry/CurrentUser/software/classes/kasirprint")));

@@ -122,7 +122,8 @@ namespace KasirPrintAgent
 
                         string printerName = (q.ContainsKey("printer") && q["printer"].Length > 0) ? q["printer"] : cfg.Printer;
                         int feed = cfg.Feed;
-                        if (q.ContainsKey("feed")) int.TryParse(q["feed"], out feed);
+                        int qf;
+                        if (q.ContainsKey("feed") && int.TryParse(q["feed"], out qf)) feed = qf;
                         bool cut = cfg.Cut;
                         if (q.ContainsKey("cut")) cut = (q["cut"] != "0" && q["cut"].ToLowerInvariant() != "false");
 

@@ -16,7 +16,7 @@ namespace KasirPrintAgent
             {
                 using (TcpClient t = new TcpClient())
                 {
-                    t.Connect(IPAddress.Loopback, Program.DefaultPort);
+                    t.Connect(IPAddress.Loopback, Config.Load(Program.ConfigPath).Port);
                     return t.Connected;
                 }
             }
@@ -91,7 +91,7 @@ namespace KasirPrintAgent
 
             if (showMessage)
             {
-                MessageBox.Show("Agen cetak terpasang dan berjalan.\n\nStatus: http://127.0.0.1:" + Program.DefaultPort + "/health\n\nKembali ke aplikasi kasir lalu klik \"Cek Status\".",
+                MessageBox.Show("Agen cetak terpasang dan berjalan.\n\nStatus: http://127.0.0.1:" + Config.Load(Program.ConfigPath).Port + "/health\n\nKembali ke aplikasi kasir lalu klik \"Cek Status\".",
                     "Kasir Print Agent", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }

@@ -78,8 +78,7 @@ namespace KasirPrintAgent
                     }
 
                     // Origin allowlist
-                    bool allowed = OriginAllowed(origin);
-                    if (!allowed)
+                    if (!OriginAllowed(origin))
                     {
                         Respond(ns, 403, "{\"ok\":false,\"error\":\"origin ditolak\"}", origin, false);
                         return;

@@ -36,9 +36,9 @@ namespace KasirPrintAgent
                 // Default run (double click)
                 if (!File.Exists(ExePath))
                 {
-                    var a = MessageBox.Show("Pasang Agen Cetak Kasir di komputer ini?\n\nAgen ini membuat struk tercetak langsung ke printer thermal tanpa dialog browser.",
+                    var answer = MessageBox.Show("Pasang Agen Cetak Kasir di komputer ini?\n\nAgen ini membuat struk tercetak langsung ke printer thermal tanpa dialog browser.",
                         "Kasir Print Agent", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                    if (a == DialogResult.Yes) Installer.Install(true);
+                    if (answer == DialogResult.Yes) Installer.Install(true);
                     return;
                 }
                 RunAgent(true);
@@ -72,8 +72,8 @@ namespace KasirPrintAgent
             icon.ShowBalloonTip(2000);
 
             var menu = new ContextMenuStrip();
-            var statusItem = menu.Items.Add("Status: aktif di port " + cfg.Port) as ToolStripMenuItem;
-            if (statusItem != null) statusItem.Enabled = false;
+            var statusItem = menu.Items.Add("Status: aktif di port " + cfg.Port);
+            statusItem.Enabled = false;
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Buka Pengaturan Printer", null, (s, e) => OpenConfigFolder());
             menu.Items.Add("Tes Cetak", null, (s, e) => server.TestPrint());

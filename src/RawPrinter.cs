@@ -14,7 +14,7 @@ namespace KasirPrintAgent
         }
 
         [DllImport("winspool.drv", EntryPoint = "OpenPrinterW", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool OpenPrinter(string src, out IntPtr hPrinter, IntPtr pd);
+        private static extern bool OpenPrinter(string printerName, out IntPtr hPrinter, IntPtr pd);
 
         [DllImport("winspool.drv", EntryPoint = "StartDocPrinterW", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern int StartDocPrinter(IntPtr hPrinter, int level, ref DOC_INFO_1 di);
